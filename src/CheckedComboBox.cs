@@ -11,6 +11,9 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 
+// The default style lives in this assembly's Themes/Generic.xaml.
+[assembly: ThemeInfo(ResourceDictionaryLocation.None, ResourceDictionaryLocation.SourceAssembly)]
+
 namespace SL.UI.Form
 {
     /// <summary>
@@ -242,6 +245,33 @@ namespace SL.UI.Form
 
         private void OnSelectedValueChanged(object selectedValue)
         {
+            if (ElementItemsPresenter == null)
+            {
+                return;
+            }
+            // An item is ticked when the value SetContentPresenter writes for it is one of the
+            // parts. A null value counts as empty.
+            string[] values = string.Format("{0}", selectedValue).Split(new string[] { SeparatorChar }, StringSplitOptions.None);
+            List<object> ticked = ElementItemsPresenter.Items.Cast<object>().Where(item => values.Contains(GetItemText(item, SelectedValuePath))).ToList();
+            if (ElementItemsPresenter.SelectionMode == SelectionMode.Single)
+            {
+                // The ListBox refuses changes to SelectedItems in Single mode.
+                ElementItemsPresenter.SelectedItem = ticked.FirstOrDefault();
+                return;
+            }
+            // Only items whose state differs are changed. Each change re-enters here through
+            // SetContentPresenter with the ticked items' joined value, which asks for no change.
+            foreach (var item in ElementItemsPresenter.Items)
+            {
+                if (ticked.Contains(item) && !ElementItemsPresenter.SelectedItems.Contains(item))
+                {
+                    ElementItemsPresenter.SelectedItems.Add(item);
+                }
+                else if (!ticked.Contains(item) && ElementItemsPresenter.SelectedItems.Contains(item))
+                {
+                    ElementItemsPresenter.SelectedItems.Remove(item);
+                }
+            }
         }
 
         private void OnMaxDropDownHeightChanged(double newValue)
@@ -257,8 +287,13 @@ namespace SL.UI.Form
                 ElementContentPresenterBorder != null && ElementOutsidePopup != null)
             {
 
-                // Determine the area on the screen available for the Popup
-                var content = Application.Current.Host.Content;
+                // Determine the area on the screen available for the Popup: the window that
+                // holds the control. Without one there is no surface to place the list on.
+                var content = Window.GetWindow(this);
+                if (content == null)
+                {
+                    return;
+                }
                 double windowWidth = content.ActualWidth;
                 double windowHeight = content.ActualHeight;
                 double popupChildWidth = ElementPopupChild.ActualWidth;
@@ -273,10 +308,10 @@ namespace SL.UI.Form
                 GeneralTransform gt = null;
                 try
                 {
-                    // Transforms to the root of the host, giving the box's screen position. This
-                    // throws while the element is out of the visual tree, and the catch closes the
-                    // list rather than placing it wrongly.
-                    gt = ElementContentPresenterBorder.TransformToVisual(null);
+                    // Transforms to the host window, giving the box's position on it. This throws
+                    // while the element is out of the window's visual tree, and the catch closes
+                    // the list rather than placing it wrongly.
+                    gt = ElementContentPresenterBorder.TransformToVisual(content);
                 }
                 catch
                 {
@@ -515,47 +550,34 @@ namespace SL.UI.Form
             string selectedText = string.Empty;
             foreach (var item in ElementItemsPresenter.SelectedItems)
             {
-                if (!string.IsNullOrEmpty(valuePath))
-                {
-                    // A throwaway ContentControl evaluates the path against the item. Its Content
-                    // is read straight after SetBinding and cleared, which detaches the binding.
-                    var valueBinding = new Binding(valuePath)
-                    {
-                        Source = item
-                    };
-                    ContentControl content = new ContentControl();
-                    content.SetBinding(ContentControl.ContentProperty, valueBinding);
-                    // Each value is prefixed with the separator, so items A and B build ",A,B".
-                    selectedValue = string.Format("{0}{1}{2}", selectedValue, SeparatorChar, content.Content);
-                    content.ClearValue(ContentControl.ContentProperty);
-                }
-                else
-                {
-                    // Without SelectedValuePath, the item itself is formatted with its ToString.
-                    selectedValue = string.Format("{0}{1}{2}", selectedValue, SeparatorChar, item);
-                }
-
-                if (!string.IsNullOrEmpty(displayMemberPath))
-                {
-                    var displayBinding = new Binding(displayMemberPath)
-                    {
-                        Source = item
-                    };
-                    ContentControl content = new ContentControl();
-                    content.SetBinding(ContentControl.ContentProperty, displayBinding);
-                    selectedText = string.Format("{0}{1}{2}", selectedText, SeparatorChar, content.Content);
-                    content.ClearValue(ContentControl.ContentProperty);
-                }
-                else
-                {
-                    selectedText = string.Format("{0}{1}{2}", selectedText, SeparatorChar, item);
-                }
+                // Each value is prefixed with the separator, so items A and B build ",A,B".
+                selectedValue = string.Format("{0}{1}{2}", selectedValue, SeparatorChar, GetItemText(item, valuePath));
+                selectedText = string.Format("{0}{1}{2}", selectedText, SeparatorChar, GetItemText(item, displayMemberPath));
             }
-            // Remove(0, 1) drops only the first character. The leading separator is fully removed
-            // only when SeparatorChar is one character: ",A,B" becomes "A,B". With nothing ticked,
-            // both results are empty strings.
-            SelectedValue = selectedValue.Length > 0 ? selectedValue.Remove(0, 1) : selectedValue;
-            ElementContentPresenter.Content = selectedText.Length > 0 ? selectedText.Remove(0, 1) : selectedText;
+            // The leading separator is removed whole, so ",A,B" becomes "A,B". With nothing
+            // ticked, both results are empty strings.
+            SelectedValue = selectedValue.Length > 0 ? selectedValue.Remove(0, SeparatorChar.Length) : selectedValue;
+            ElementContentPresenter.Content = selectedText.Length > 0 ? selectedText.Remove(0, SeparatorChar.Length) : selectedText;
+        }
+
+        private static string GetItemText(object item, string path)
+        {
+            if (string.IsNullOrEmpty(path))
+            {
+                // Without a path, the item itself is formatted with its ToString.
+                return string.Format("{0}", item);
+            }
+            // A throwaway ContentControl evaluates the path against the item. Its Content is read
+            // straight after SetBinding and cleared, which detaches the binding.
+            var binding = new Binding(path)
+            {
+                Source = item
+            };
+            ContentControl content = new ContentControl();
+            content.SetBinding(ContentControl.ContentProperty, binding);
+            string text = string.Format("{0}", content.Content);
+            content.ClearValue(ContentControl.ContentProperty);
+            return text;
         }
 
         private void ElementItemsPresenter_SelectionChanged(object sender, SelectionChangedEventArgs e)
