@@ -57,6 +57,7 @@ namespace SL.UI.Form
 
         private bool _isMouseOverMain;
         private bool _isMouseOverPopup;
+        private KeyEventHandler _keyDownHandler;
 
         public bool IsDropDownOpen
         {
@@ -214,9 +215,17 @@ namespace SL.UI.Form
             {
                 OnKeyDown(e);
             });
+            // The box's handlers from an earlier template are removed first, so applying a
+            // template again doesn't run them twice.
+            if (_keyDownHandler != null)
+            {
+                KeyDown -= _keyDownHandler;
+            }
+            _keyDownHandler = KeyDownHandler;
             KeyDown += KeyDownHandler;
             // The box's own resize reuses the pop-up size handler, so the list is re-placed
             // whenever either one changes size.
+            SizeChanged -= new SizeChangedEventHandler(ElementPopupChild_SizeChanged);
             SizeChanged += new SizeChangedEventHandler(ElementPopupChild_SizeChanged);
             if (ElementPopupChild != null)
             {
@@ -657,6 +666,12 @@ namespace SL.UI.Form
             }
         }
 
+        protected override void OnIsKeyboardFocusWithinChanged(DependencyPropertyChangedEventArgs e)
+        {
+            base.OnIsKeyboardFocusWithinChanged(e);
+            ChangeVisualState();
+        }
+
         protected override void OnItemsChanged(NotifyCollectionChangedEventArgs e)
         {
             base.OnItemsChanged(e);
@@ -684,9 +699,9 @@ namespace SL.UI.Form
                 VisualStateManager.GoToState(this, "Normal", useTransitions);
             }
 
-            // The focus group follows the selector's selection-active flag rather than keyboard
-            // focus alone. FocusedDropDown applies only while the list is open.
-            if (!Selector.GetIsSelectionActive(this))
+            // The focus group follows keyboard focus within the control, its pop-up list
+            // included. FocusedDropDown applies only while the list is open.
+            if (!IsKeyboardFocusWithin)
             {
                 VisualStateManager.GoToState(this, "Unfocused", useTransitions);
             }
