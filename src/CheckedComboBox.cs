@@ -143,7 +143,7 @@ namespace SL.UI.Form
             CheckedComboBox ctl = d as CheckedComboBox;
             if (e.NewValue != null && !e.NewValue.Equals(e.OldValue))
             {
-                ctl.OnSelectedValueChanged((object)e.NewValue);
+                ctl.OnSelectedValueChanged(e.NewValue);
             }
         }
 
